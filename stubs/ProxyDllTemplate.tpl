@@ -1,0 +1,26 @@
+// Stand-in for the host's proxy template: each call prints its name and the three filled values.
+namespace Autodesk.SubassemblyComposer.CivilRuntime
+{
+   public class %SubassemblyClassName_Proxy%
+   {
+      public void Draw()
+      {
+         System.Console.WriteLine("Draw %SubassemblyClassName_Proxy% %XamlFileName_Proxy% %Version_Proxy%");
+      }
+
+      public void GetLogicalNames()
+      {
+         System.Console.WriteLine("GetLogicalNames %SubassemblyClassName_Proxy% %XamlFileName_Proxy% %Version_Proxy%");
+      }
+
+      public void GetInputParameters()
+      {
+         System.Console.WriteLine("GetInputParameters %SubassemblyClassName_Proxy% %XamlFileName_Proxy% %Version_Proxy%");
+      }
+
+      public void GetOutputParameters()
+      {
+         System.Console.WriteLine("GetOutputParameters %SubassemblyClassName_Proxy% %XamlFileName_Proxy% %Version_Proxy%");
+      }
+   }
+}
