@@ -49,12 +49,6 @@ namespace Subassembly
 	               needToCompileProxy = true;
 	            }
 	         }
-	         else
-	         {
-	            // An existing proxy with no template to compare against is left unloaded, so every
-	            // method field stays null and the public methods will throw on use.
-	            return;
-	         }
 	      }
 	      if(needToCompileProxy == true)
 	      {

@@ -75,6 +75,14 @@ namespace Tests
       }
 
       [Xunit.Fact]
+      public void ProxyWithNoTemplateIsLoadedAsItStands()
+      {
+         AssertHostPrints("");
+         System.IO.File.Delete(_templatePath);
+         AssertHostPrints("");
+      }
+
+      [Xunit.Fact]
       public void TemplateThatDoesNotCompileStopsTheLoad()
       {
          System.IO.File.WriteAllText(_templatePath, "public class %SubassemblyClassName_Proxy% {");
