@@ -81,8 +81,8 @@ namespace Subassembly
 	     {
 	       System.Reflection.Assembly subassemblyAssembly;
 	       subassemblyAssembly = System.Reflection.Assembly.LoadFrom(dllFile);
-	       // Passing true makes GetType throw when the type is absent, which the catch below turns
-	       // into an unloaded proxy.
+	       // Passing true makes GetType throw when the type is absent, which the catch below hands
+	       // on with its cause.
 	       System.Type subType = subassemblyAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime."+"Trench_ForWetUtilities",true);
 	       _DrawMethod = subType.GetMethod("Draw");
 	       _GetLogicalNamesMethod = subType.GetMethod("GetLogicalNames");
@@ -90,8 +90,9 @@ namespace Subassembly
 	       _GetOutputParametersMethod = subType.GetMethod("GetOutputParameters");
 	       _subassemblyProxy = System.Activator.CreateInstance(subType);
 	     }
-	     catch(System.Exception)
+	     catch(System.Exception e)
 	     {
+	       throw new System.ApplicationException("Failed to load assembly from "+dllFile+"!", e);
 	     }
 	   }
 	   static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
@@ -108,7 +109,8 @@ namespace Subassembly
 	       {
 	         // A compile error escapes the static constructor, so the type becomes unusable for
 	         // the rest of the process.
-	         throw new System.ApplicationException("Failed to compile assembly from source!"+results.Errors.ToString());
+	         throw new System.ApplicationException("Failed to compile assembly from source!"+System.Environment.NewLine+
+	            System.String.Join(System.Environment.NewLine, System.Linq.Enumerable.Cast<System.CodeDom.Compiler.CompilerError>(results.Errors)));
 	       }
 	      }
 	   }
