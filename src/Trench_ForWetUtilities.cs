@@ -30,7 +30,7 @@ namespace Subassembly
 	      //Determine whether recompilation is needed
 	      string execPath = System.IO.Path.GetDirectoryName(
 	      System.Windows.Forms.Application.ExecutablePath);
-	      string proxyTempleteFileName = System.IO.Path.Combine(execPath,"ProxyDllTemplate.tpl");
+	      string proxyTemplateFileName = System.IO.Path.Combine(execPath,"ProxyDllTemplate.tpl");
 	      bool needToCompileProxy = false;
 	      if(System.IO.File.Exists(proxyDllPath) == false)
 	      {
@@ -38,10 +38,10 @@ namespace Subassembly
 	      }
 	      else
 	      {
-	         if(System.IO.File.Exists(proxyTempleteFileName) == true)
+	         if(System.IO.File.Exists(proxyTemplateFileName) == true)
 	         {
 	            System.DateTime dllTime = System.IO.File.GetLastWriteTime(proxyDllPath);
-	            System.DateTime tempTime = System.IO.File.GetLastWriteTime(proxyTempleteFileName);
+	            System.DateTime tempTime = System.IO.File.GetLastWriteTime(proxyTemplateFileName);
 	            // Rebuild only when the template was written after the proxy; equal timestamps
 	            // keep the existing proxy.
 	            if(dllTime < tempTime)
@@ -52,7 +52,7 @@ namespace Subassembly
 	      }
 	      if(needToCompileProxy == true)
 	      {
-	         string codeTemplateText = System.IO.File.ReadAllText(proxyTempleteFileName);
+	         string codeTemplateText = System.IO.File.ReadAllText(proxyTemplateFileName);
 	         // Placeholders are filled per subassembly, so one template serves every generated
 	         // proxy.
 	         string sourceCodes = codeTemplateText.Replace("%SubassemblyClassName_Proxy%","Trench_ForWetUtilities");
