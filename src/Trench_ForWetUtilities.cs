@@ -69,8 +69,7 @@ namespace Subassembly
 	         if (System.IO.File.Exists(proxyDllPath))
 	            System.IO.File.Delete(proxyDllPath);
 	
-	         string dllOutputPath = proxyDllPath;
-	         CompileCodes(sourceCodes,assembliesReferenced,dllOutputPath);
+	         CompileCodes(sourceCodes,assembliesReferenced,proxyDllPath);
 	      }
 	      InitializeMethods(proxyDllPath);
 	   }
